@@ -428,11 +428,10 @@ namespace PelnoNor
         {
             try
             {
-                // Adds "eventType" to the caller's dictionary, so the same dictionary passed twice
-                // throws on the duplicate key. The catch below swallows it and that event is
-                // simply not sent. The urlAsDict passed to two events hits this on its second use.
-                stringsToSend.Add("eventType", eventType);
+                // "eventType" goes into the dictionary that is sent, not the caller's, so the same
+                // dictionary can be passed to several events.
                 var stringsDict = new Dictionary<string, object>();
+                stringsDict.Add("eventType", eventType);
                 foreach (var pair in stringsToSend)
                 {
                     stringsDict.Add(pair.Key, pair.Value);

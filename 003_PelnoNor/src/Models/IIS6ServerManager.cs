@@ -74,7 +74,7 @@ namespace PelnoNor.Models
 
         /// <summary>
         /// Queries every virtual directory setting on the server and keeps only those whose name
-        /// begins with siteName. It runs once for each site.
+        /// begins with siteName followed by a slash. It runs once for each site.
         /// </summary>
         private static IEnumerable<Application> GetApplications(string siteName)
         {
@@ -88,9 +88,9 @@ namespace PelnoNor.Models
                 {
                     var name = (string)obj.GetPropertyValue("Name");
                     var poolName = (string)obj.GetPropertyValue("AppPoolId");
-                    // A plain prefix match: for site "W3SVC/1", directories under "W3SVC/10" also
-                    // pass this check.
-                    if (!name.StartsWith(siteName))
+                    // The site name and a slash, so for site "W3SVC/1" the directories of
+                    // "W3SVC/10" do not pass this check.
+                    if (!name.StartsWith(siteName + "/"))
                     {
                         continue;
                     }

@@ -1,4 +1,6 @@
 using System;
+using Registry = Microsoft.Win32.Registry;
+using RegistryKey = Microsoft.Win32.RegistryKey;
 
 namespace NewRelic.SupportCollator.Client.Wrapper.Microsoft.Win32 
 {
@@ -22,5 +24,39 @@ namespace NewRelic.SupportCollator.Client.Wrapper.Microsoft.Win32
         IRegistryKeyExtended OpenSubKey(string subKeyName);
         string[] GetSubKeyNames();
         Object GetValue(string name);
+    }
+
+    public class RegistryExtended : IRegistryExtended
+    {
+        public IRegistryKeyExtended LocalMachine { get { return new RegistryKeyExtended(Registry.LocalMachine); } }
+
+        public Object GetValues(string keyName, string valueName, Object defaultObject)
+        {
+            return Registry.GetValue(keyName, valueName, defaultObject);
+        }
+    }
+
+    public class RegistryKeyExtended : IRegistryKeyExtended
+    {
+        private readonly RegistryKey _registryKey;
+
+        public RegistryKeyExtended(RegistryKey registryKey)
+        {
+            _registryKey = registryKey;
+        }
+
+        public int SubKeyCount { get { return _registryKey.SubKeyCount; } }
+
+        /// <summary>
+        /// Null when the key does not exist, as with RegistryKey.OpenSubKey.
+        /// </summary>
+        public IRegistryKeyExtended OpenSubKey(string subKeyName)
+        {
+            var subKey = _registryKey.OpenSubKey(subKeyName);
+            return subKey == null ? null : new RegistryKeyExtended(subKey);
+        }
+
+        public string[] GetSubKeyNames() { return _registryKey.GetSubKeyNames(); }
+        public Object GetValue(string name) { return _registryKey.GetValue(name); }
     }
 }

@@ -10,4 +10,12 @@ namespace NewRelic.SupportCollator.Client.Wrapper.System.Environment
 		/// </summary>
 		string GetFolderPath(SysEnviron.SpecialFolder specialFolder);
 	}
+
+	public class EnvironmentWrap : IEnvironmentWrap
+	{
+		public string GetFolderPath(SysEnviron.SpecialFolder specialFolder)
+		{
+			return SysEnviron.GetFolderPath(specialFolder);
+		}
+	}
 }

@@ -1,4 +1,5 @@
 using SystemInterface.IO;
+using SystemWrapper.IO;
 
 namespace NewRelic.SupportCollator.Client.Wrapper.System.IO
 {
@@ -8,5 +9,13 @@ namespace NewRelic.SupportCollator.Client.Wrapper.System.IO
 		/// Wraps DirectoryInfo creation so the log directory can be faked.
 		/// </summary>
 		IDirectoryInfo CreateDirectoryInfo(string path);
+	}
+
+	public class DirectoryInfoStatic : IDirectoryInfoStatic
+	{
+		public IDirectoryInfo CreateDirectoryInfo(string path)
+		{
+			return new DirectoryInfoWrap(path);
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using SystemInterface.IO;
+using SystemWrapper.IO;
 
 namespace NewRelic.SupportCollator.Client.Wrapper.System.IO
 {
@@ -9,5 +10,18 @@ namespace NewRelic.SupportCollator.Client.Wrapper.System.IO
 		/// The stream overload lets callers choose the sharing mode when opening.
 		/// </summary>
 		IStreamReader CreateStreamReader(IStream stream);
+	}
+
+	public class StreamReaderStatic : IStreamReaderStatic
+	{
+		public IStreamReader CreateStreamReader(string path)
+		{
+			return new StreamReaderWrap(path);
+		}
+
+		public IStreamReader CreateStreamReader(IStream stream)
+		{
+			return new StreamReaderWrap(stream);
+		}
 	}
 }
