@@ -41,12 +41,23 @@ namespace Tests
             public IEnumerable<IProcess> GetProcessesByName(string processName) { return Processes.Where(p => p.ProcessName == processName); }
         }
 
+        /// <summary>
+        /// Opens files as Windows does while the agent writes its logs: a reader opened by path
+        /// does not share writing and is refused.
+        /// </summary>
+        private class AgentHeldLogs : IStreamReaderStatic
+        {
+            public SystemInterface.IO.IStreamReader CreateStreamReader(string path) { throw new IOException("The file is being used by another process."); }
+            public SystemInterface.IO.IStreamReader CreateStreamReader(SystemInterface.IO.IStream stream) { return new StreamReaderStatic().CreateStreamReader(stream); }
+        }
+
         private class FakeProcess : IProcess, IProcessModule, IFileVersionInfo
         {
+            public bool Exited;
             public string ProcessName { get { return "w3wp"; } }
             public IProcessModule MainModule { get { return this; } }
             public IEnumerable<IProcessModule> Modules { get { return new[] { this }; } }
-            public int HandleCount { get { return 321; } }
+            public int HandleCount { get { return Exited ? throw new InvalidOperationException("Process has exited.") : 321; } }
             public long NonpagedSystemMemorySize64 { get { return 1; } }
             public long PagedMemorySize64 { get { return 2; } }
             public long WorkingSet64 { get { return 3; } }
@@ -86,7 +97,7 @@ namespace Tests
             var file = new FileWrap();
             var iisInfo = new IISInfo(new RegistryWrap());
             IServerManager serverManager = new ServerManagerWrapIIS6();
-            return new CollectUserInfo(new DirectoryWrap(), environment, file, new PathWrap(), new StreamReaderStatic(), processes, new CertificateStoreStatic(), serverManager,
+            return new CollectUserInfo(new DirectoryWrap(), environment, file, new PathWrap(), new AgentHeldLogs(), processes, new CertificateStoreStatic(), serverManager,
                 new ConfigFiles(environment, file, serverManager, iisInfo), iisInfo, new OSInfo(new ManagementSearcher()), new EnvironmentVariables(new RegistryExtended()), new DotNETVersions(new RegistryExtended(), new PathWrap()));
         }
 
@@ -160,7 +171,7 @@ namespace Tests
                 }
                 var zipPath = Path.Combine(logs, "..", "support.zip");
 
-                new ZipSupportInfoAndFiles(new ZipFileStatic(), environment, new FileWrap(), new DirectoryInfoStatic(), new StreamReaderStatic(), CollectUserInfo(environment, new FakeProcesses())).ZipAndSave(zipPath);
+                new ZipSupportInfoAndFiles(new ZipFileStatic(), environment, new FileWrap(), new DirectoryInfoStatic(), new AgentHeldLogs(), CollectUserInfo(environment, new FakeProcesses())).ZipAndSave(zipPath);
 
                 var entries = ReadZip(zipPath);
                 // The large log counts as 1 MB, so nine of the ten 1 MB logs fit: the oldest does not.
@@ -272,8 +283,11 @@ namespace Tests
                 var collectUserInfo = CollectUserInfo(environment, processes);
                 Assert.Equal("!!! No W3WP Processes Detected !!!\r\n", collectUserInfo.VerifyW3WPProcesses());
 
+                processes.Processes.Add(new FakeProcess { Exited = true });
                 processes.Processes.Add(new FakeProcess());
-                Assert.Contains("!!! No logs found for process 4242 !!!", collectUserInfo.VerifyW3WPProcesses());
+                var noLogs = collectUserInfo.VerifyW3WPProcesses();
+                Assert.Contains("!!! Exception thrown while collecting process information !!!" + Environment.NewLine + "System.InvalidOperationException: Process has exited.", noLogs);
+                Assert.Contains("!!! No logs found for process 4242 !!!", noLogs);
 
                 machine.File(Path.Combine(environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "New Relic", ".NET Agent", "Logs", "NewRelic.Profiler.4242.log"), "profiler attached");
                 machine.File(Path.Combine(environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "New Relic", ".NET Agent", "Logs", "NewRelic.Profiler.42421.log"), "another process");

@@ -143,18 +143,27 @@ namespace NewRelic.SupportCollator.Client
                 int pid;
                 foreach (var process in processes)
                 {
-                    pid = process.Id;
+                    try
+                    {
+                        pid = process.Id;
 
-                    output.Append(new ProcessMetrics(process));
-                    output.Append(new ProcessLogs(pid, _environmentWrap, _directoryWrap, _pathWrap, _streamReaderWrap));
+                        output.Append(new ProcessMetrics(process));
+                        output.Append(new ProcessLogs(pid, _environmentWrap, _directoryWrap, _fileWrap, _pathWrap, _streamReaderWrap));
+                    }
+                    catch (Exception ex)
+                    {
+                        // A process that fails, for example because it has exited, is reported
+                        // with its exception, and the other processes are still collected.
+                        output.AppendLine("!!! Exception thrown while collecting process information !!!");
+                        output.AppendLine(ex.ToString());
+                    }
                 }
 
                 return output.ToString();
             }
             catch (Exception)
             {
-                // A failure in any process drops the output already gathered for the others, and
-                // only this line is returned.
+                // Only a failure to list the processes ends up here.
                 return "!!! Exception thrown while collecting process information !!!\r\n";
             }
         }

@@ -97,9 +97,9 @@ namespace NewRelic.SupportCollator.Client
                 {
                     foreach (var virtDir in application.VirtualDirectories)
                     {
-                        // PhysicalPath is added as stored, so an unexpanded environment variable
-                        // in it makes the file check fail.
-                        configDirectoryPaths.Add(virtDir.PhysicalPath);
+                        // PhysicalPath may be stored with environment variables, such as
+                        // %SystemDrive%\inetpub\wwwroot, so they are expanded first.
+                        configDirectoryPaths.Add(global::System.Environment.ExpandEnvironmentVariables(virtDir.PhysicalPath));
                     }
                     
                 }

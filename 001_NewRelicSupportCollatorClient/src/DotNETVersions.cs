@@ -49,22 +49,24 @@ namespace NewRelic.SupportCollator.Client
         {
             // OpenSubKey returns null for a missing key. The call that follows then throws, and
             // GetVersions catches it.
-            var registryKey = _registryWrapExtended.LocalMachine.OpenSubKey(currentKey);
-
-            //Go Through all the keys for the current key
-            foreach (var subKeyName in registryKey.GetSubKeyNames())
+            using (var registryKey = _registryWrapExtended.LocalMachine.OpenSubKey(currentKey))
             {
-                var currentRegistryPath = _pathWrap.Combine(currentKey, subKeyName);
-                var subKey = _registryWrapExtended.LocalMachine.OpenSubKey(currentRegistryPath);
-                
-                //If there are subkeys open them and recurse.
-                if (subKey.SubKeyCount > 0)
+                //Go Through all the keys for the current key
+                foreach (var subKeyName in registryKey.GetSubKeyNames())
                 {
-                    RecursiveRegistrySearch(currentRegistryPath, versions);
-                }
-                else if (subKey.GetValue(DESIRED_VALUE) != null)
-                { //Only add versions that are declared.
-                    versions.Add(subKey.GetValue(DESIRED_VALUE).ToString());
+                    var currentRegistryPath = _pathWrap.Combine(currentKey, subKeyName);
+                    using (var subKey = _registryWrapExtended.LocalMachine.OpenSubKey(currentRegistryPath))
+                    {
+                        //If there are subkeys open them and recurse.
+                        if (subKey.SubKeyCount > 0)
+                        {
+                            RecursiveRegistrySearch(currentRegistryPath, versions);
+                        }
+                        else if (subKey.GetValue(DESIRED_VALUE) != null)
+                        { //Only add versions that are declared.
+                            versions.Add(subKey.GetValue(DESIRED_VALUE).ToString());
+                        }
+                    }
                 }
             }
         }

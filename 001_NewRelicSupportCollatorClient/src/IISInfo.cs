@@ -50,7 +50,10 @@ namespace NewRelic.SupportCollator.Client
 
             try
             {
-                registryValObj = _registryWrap.LocalMachine.OpenSubKey(IIS_REGISTRY_PATH).GetValue(valueName);
+                using (var registryKey = _registryWrap.LocalMachine.OpenSubKey(IIS_REGISTRY_PATH))
+                {
+                    registryValObj = registryKey.GetValue(valueName);
+                }
             }catch(Exception ex)
             {
                 return ex.ToString();

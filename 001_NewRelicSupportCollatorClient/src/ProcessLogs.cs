@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using SystemInterface.IO;
 using NewRelic.SupportCollator.Client.Wrapper.System.Environment;
@@ -16,14 +17,16 @@ namespace NewRelic.SupportCollator.Client
         private readonly int _pid;
         private readonly IEnvironmentWrap _environmentWrap;
         private readonly IDirectory _directoryWrap;
+        private readonly IFile _fileWrap;
         private readonly IPath _pathWrap;
         private readonly IStreamReaderStatic _streamReaderWrap;
 
-        public ProcessLogs(int pid, IEnvironmentWrap envWrap, IDirectory dirWrap, IPath pathWrap, IStreamReaderStatic streamReaderWrap)
+        public ProcessLogs(int pid, IEnvironmentWrap envWrap, IDirectory dirWrap, IFile fileWrap, IPath pathWrap, IStreamReaderStatic streamReaderWrap)
         {
             _pid = pid;
             _environmentWrap = envWrap;
             _directoryWrap = dirWrap;
+            _fileWrap = fileWrap;
             _pathWrap = pathWrap;
             _streamReaderWrap = streamReaderWrap;
         }
@@ -46,7 +49,8 @@ namespace NewRelic.SupportCollator.Client
             foreach (var logFile in logFiles)
             {
                 output.AppendLine("-" + logFile + "-");
-                using (var streamReader = _streamReaderWrap.CreateStreamReader(logFile))
+                // FileShare.ReadWrite lets the log be read while the process still writes it.
+                using (var streamReader = _streamReaderWrap.CreateStreamReader(_fileWrap.Open(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     output.AppendLine(streamReader.ReadToEnd());
                 }

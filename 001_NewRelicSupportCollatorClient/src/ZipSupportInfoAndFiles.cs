@@ -213,7 +213,9 @@ namespace NewRelic.SupportCollator.Client
 					}
 					else
 					{
-						using (var stream = _streamReaderStaticWrap.CreateStreamReader(file.FullName))
+						// Opened with FileShare.ReadWrite as above, since the newest log is the one the
+						// agent is still writing.
+						using (var stream = _streamReaderStaticWrap.CreateStreamReader(_fileWrap.Open(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
 						{
 							// Keeps only the last 1 MB of an oversized log. The seek is counted in
 							// bytes, not characters.

@@ -316,7 +316,12 @@ namespace PelnoNor
                                     SendDictionaryToInsights("Error uploading file", urlAsDict, floats);
                                     if (webEx.Response != null)
                                     {
-                                        HandleError(zipFilePath, (new StreamReader(webEx.Response.GetResponseStream()).ReadToEnd()), zipFileDir);
+                                        string errorContent;
+                                        using (var reader = new StreamReader(webEx.Response.GetResponseStream()))
+                                        {
+                                            errorContent = reader.ReadToEnd();
+                                        }
+                                        HandleError(zipFilePath, errorContent, zipFileDir);
                                     }
                                     else
                                     {
@@ -379,7 +384,11 @@ namespace PelnoNor
                 }
                 else
                 {
-                    var respContent = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                    string respContent;
+                    using (var reader = new StreamReader(resp.GetResponseStream()))
+                    {
+                        respContent = reader.ReadToEnd();
+                    }
                     if (string.IsNullOrWhiteSpace(respContent))
                     {
                         return JsonConvert.SerializeObject(new ErrorResponse { message = webEx.Message, stackTrace = webEx.StackTrace });
@@ -566,19 +575,21 @@ namespace PelnoNor
 
         private static bool IsIisGreaterThan7Running()
         {
-            var serverManager = new ServerManager();
-            var appPools = serverManager.ApplicationPools;
-
-            if (appPools == null)
+            using (var serverManager = new ServerManager())
             {
-                return false;
+                var appPools = serverManager.ApplicationPools;
+
+                if (appPools == null)
+                {
+                    return false;
+                }
+
+                // Counts IIS as running when any application pool is started or starting, even if
+                // other pools are stopped.
+                var pools = appPools.Where(pool => pool != null).Select(pool => pool.State);
+
+                return pools.Any(state => state == ObjectState.Started || state == ObjectState.Starting);
             }
-
-            // Counts IIS as running when any application pool is started or starting, even if
-            // other pools are stopped.
-            var pools = appPools.Where(pool => pool != null).Select(pool => pool.State);
-
-            return pools.Any(state => state == ObjectState.Started || state == ObjectState.Starting);
         }
 
         private static bool IsIisLessThan7Running()
@@ -589,8 +600,8 @@ namespace PelnoNor
         }
 
         /// <summary>
-        /// Any error while probing, such as missing rights or no ServerManager, counts as not
-        /// running.
+        /// Any error while probing, such as no ServerManager, counts as not running. Missing rights
+        /// are passed on, so the caller asks for administrator rights.
         /// </summary>
         private static bool IsIisRunning()
         {
@@ -598,7 +609,7 @@ namespace PelnoNor
             {
                 return TrayManager.WindowsApi.IsIis7OrGreater() ? IsIisGreaterThan7Running() : IsIisLessThan7Running();
             }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is UnauthorizedAccessException))
             {
                 return false;
             }

@@ -19,7 +19,7 @@ namespace Microsoft.Web.Administration
         Unknown
     }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private const string ApplicationHostConfigPath = @"%windir%\System32\inetsrv\config\applicationHost.config";
 
@@ -32,6 +32,8 @@ namespace Microsoft.Web.Administration
 
         public List<Site> Sites { get; private set; }
         public List<ApplicationPool> ApplicationPools { get; private set; }
+
+        public void Dispose() { }
     }
 
     public class Site

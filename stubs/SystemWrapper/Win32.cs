@@ -1,5 +1,6 @@
 // Stand-in for the SystemWrapper package (not served here): the registry interfaces and
 // wrappers this project calls, doing the real work over Microsoft.Win32.
+using System;
 using SystemInterface.Microsoft.Win32;
 using Registry = Microsoft.Win32.Registry;
 using RegistryKey = Microsoft.Win32.RegistryKey;
@@ -11,7 +12,7 @@ namespace SystemInterface.Microsoft.Win32
         IRegistryKey LocalMachine { get; }
     }
 
-    public interface IRegistryKey
+    public interface IRegistryKey : IDisposable
     {
         IRegistryKey OpenSubKey(string name);
         object GetValue(string name);
@@ -44,5 +45,6 @@ namespace SystemWrapper.Microsoft.Win32
         }
 
         public object GetValue(string name) { return _registryKey.GetValue(name); }
+        public void Dispose() { _registryKey.Dispose(); }
     }
 }

@@ -131,18 +131,21 @@ namespace PelnoNor.Models
                 throw new NullReferenceException("appDomains");
             }
 
-            // Defensive: If app domain mapping fails for some reason use a hack instead
+            // Defensive: If app domain mapping fails for some reason use a hack instead. The domain
+            // of "/" ends in "/ROOT" and that of "/a/b" in "/ROOT/a/b", in any case.
             var appDomain = 
-                correctWorkerProcess.ApplicationDomains.FirstOrDefault(domain => domain.EndsWith(appName));
+                correctWorkerProcess.ApplicationDomains.FirstOrDefault(domain => domain.EndsWith("/ROOT" + poolPath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
             appDomain = appDomain ?? string.Format("/LM/W3SVC/{0}/ROOT/{1}", siteId, appName);
 
             // Get the process, the process id, and the calculated stuff
-            var process = Process.GetProcessById(correctWorkerProcess.Id);
-            var processId = process.Id;
-            var loadedAssembliesState = NewRelicAssemblies.GetLoadedAssembliesState(process);
-            var loadedVariablesState = NewRelicEnvironmentVariables.GetLoadedVariablesState(process);
+            using (var process = Process.GetProcessById(correctWorkerProcess.Id))
+            {
+                var processId = process.Id;
+                var loadedAssembliesState = NewRelicAssemblies.GetLoadedAssembliesState(process);
+                var loadedVariablesState = NewRelicEnvironmentVariables.GetLoadedVariablesState(process);
 
-            return new W3WorkerProcess(processId, siteState, poolName, appName, appDomain, loadedAssembliesState, loadedVariablesState);
+                return new W3WorkerProcess(processId, siteState, poolName, appName, appDomain, loadedAssembliesState, loadedVariablesState);
+            }
         }
 
         private static List<W3WorkerProcess> GetFromServerManager(IServerManager manager)
@@ -207,12 +210,23 @@ namespace PelnoNor.Models
 
         private static List<W3WorkerProcess> GetFromOs()
         {
-            // Look at live processes. This gets _all_ processes.
-            return Process.GetProcesses()
-                .Where(p => p != null)
-                .Where(p => p.ProcessName.Equals("w3wp"))
-                .Select(W3WorkerProcessFactory)
-                .ToList();
+            // Look at live processes. This gets _all_ processes, and each is disposed after.
+            var processes = Process.GetProcesses();
+            try
+            {
+                return processes
+                    .Where(p => p != null)
+                    .Where(p => p.ProcessName.Equals("w3wp"))
+                    .Select(W3WorkerProcessFactory)
+                    .ToList();
+            }
+            finally
+            {
+                foreach (var process in processes)
+                {
+                    process.Dispose();
+                }
+            }
         }
     }
 }

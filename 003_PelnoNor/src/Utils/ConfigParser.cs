@@ -16,7 +16,10 @@ namespace PelnoNor.Utils
             var configDocument = new XmlDocument();
             // The file is read from the common application data folder, not Program Files, so it
             // matches NewRelicHome rather than the install path.
-            configDocument.Load(new StreamReader(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + NEW_RELIC_EXTENSION + CONFIG_FILE_NAME));
+            using (var reader = new StreamReader(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + NEW_RELIC_EXTENSION + CONFIG_FILE_NAME))
+            {
+                configDocument.Load(reader);
+            }
             // XPath needs a prefix bound to the document's default namespace; without it "service"
             // would never match. Throws if the root has no xmlns.
             var xmlns = configDocument.DocumentElement.Attributes["xmlns"].Value;            

@@ -194,9 +194,11 @@ namespace PelnoNor.Utils
 			{
 				throw new ArgumentNullException("valueName");
 			}
-			RegistryKey key = this.OpenSubkey(rootKey, path);
-			this.ValidateRegistryValueKind(key, valueName, kind);
-			return this.GetRegistryValue(key, valueName);
+			using (RegistryKey key = this.OpenSubkey(rootKey, path))
+			{
+				this.ValidateRegistryValueKind(key, valueName, kind);
+				return this.GetRegistryValue(key, valueName);
+			}
 		}
 		private void CheckRegistryValue(RegistryKey rootKey, string path, string valueName, string expectedValue)
 		{

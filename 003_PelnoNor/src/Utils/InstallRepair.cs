@@ -85,22 +85,24 @@ namespace PelnoNor.Utils
 			{
 				// Opens for writing, or creates the key when absent; CreateSubKey can still return
 				// null, which is logged rather than thrown.
-				var registryKey = (rootKey.OpenSubKey(path, true) ?? rootKey.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree));
-				if (registryKey == null)
+				using (var registryKey = (rootKey.OpenSubKey(path, true) ?? rootKey.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree)))
 				{
-					_logger.LogError(string.Format("Unable to create a key at {0} in {1}.", path, rootKey));
-					return;
+					if (registryKey == null)
+					{
+						_logger.LogError(string.Format("Unable to create a key at {0} in {1}.", path, rootKey));
+						return;
+					}
+					// The value is always overwritten as a REG_SZ, replacing a value of any other
+					// kind.
+					registryKey.SetValue(valueName, correctValue, RegistryValueKind.String);
+					_logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}.", new object[]
+					{
+						rootKey,
+						path,
+						valueName,
+						correctValue
+					}));
 				}
-				// The value is always overwritten as a REG_SZ, replacing a value of any other
-				// kind.
-				registryKey.SetValue(valueName, correctValue, RegistryValueKind.String);
-				_logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}.", new object[]
-				{
-					rootKey,
-					path,
-					valueName,
-					correctValue
-				}));
 			}
 			catch (Exception ex)
 			{
@@ -125,67 +127,69 @@ namespace PelnoNor.Utils
 		{
 			try
 			{
-				var registryKey = rootKey.OpenSubKey(path, true) ?? rootKey.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
-				if (registryKey == null)
+				using (var registryKey = rootKey.OpenSubKey(path, true) ?? rootKey.CreateSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree))
 				{
-					_logger.LogError(string.Format("Unable to create a key at {0} in {1}.", path, rootKey));
-				}
-				else
-				{
-					object value = registryKey.GetValue(valueName);
-					// A missing value or one of another kind is replaced wholesale with the
-					// expected entries.
-					if (value == null || registryKey.GetValueKind(valueName) != RegistryValueKind.MultiString)
+					if (registryKey == null)
 					{
-						registryKey.SetValue(valueName, correctValues, RegistryValueKind.MultiString);
+						_logger.LogError(string.Format("Unable to create a key at {0} in {1}.", path, rootKey));
 					}
 					else
 					{
-						List<string> list = new List<string>();
-						string[] array = (string[])value;
-						for (int i = 0; i < array.Length; i++)
+						object value = registryKey.GetValue(valueName);
+						// A missing value or one of another kind is replaced wholesale with the
+						// expected entries.
+						if (value == null || registryKey.GetValueKind(valueName) != RegistryValueKind.MultiString)
 						{
-							string text = array[i];
-							bool flag = false;
-							string[] array2 = correctValues;
-							for (int j = 0; j < array2.Length; j++)
+							registryKey.SetValue(valueName, correctValues, RegistryValueKind.MultiString);
+						}
+						else
+						{
+							List<string> list = new List<string>();
+							string[] array = (string[])value;
+							for (int i = 0; i < array.Length; i++)
 							{
-								string text2 = array2[j];
-								// An entry with no '=' splits to its whole text as the name, so it
-								// is kept unless it equals an expected name.
-								var array3 = text.Split(new char[]
+								string text = array[i];
+								bool flag = false;
+								string[] array2 = correctValues;
+								for (int j = 0; j < array2.Length; j++)
 								{
-									'='
-								});
-								var array4 = text2.Split(new char[]
+									string text2 = array2[j];
+									// An entry with no '=' splits to its whole text as the name, so it
+									// is kept unless it equals an expected name.
+									var array3 = text.Split(new char[]
+									{
+										'='
+									});
+									var array4 = text2.Split(new char[]
+									{
+										'='
+									});
+									if (array3[0] == array4[0])
+									{
+										flag = true;
+									}
+								}
+								if (!flag)
 								{
-									'='
-								});
-								if (array3[0] == array4[0])
-								{
-									flag = true;
+									list.Add(text);
 								}
 							}
-							if (!flag)
+							string[] array5 = correctValues;
+							for (int k = 0; k < array5.Length; k++)
 							{
-								list.Add(text);
+								string item = array5[k];
+								list.Add(item);
 							}
+							registryKey.SetValue(valueName, list.ToArray(), RegistryValueKind.MultiString);
 						}
-						string[] array5 = correctValues;
-						for (int k = 0; k < array5.Length; k++)
+	                    _logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}", new object[]
 						{
-							string item = array5[k];
-							list.Add(item);
-						}
-						registryKey.SetValue(valueName, list.ToArray(), RegistryValueKind.MultiString);
+							rootKey,
+							path,
+							valueName,
+							string.Join(";", correctValues)
+						}));
 					}
-                    _logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}", new object[]
-					{
-						rootKey,
-						path,
-						valueName,
-						string.Join(";", correctValues)
-					}));
 				}
 			}
 			catch (Exception ex)

@@ -56,7 +56,17 @@ namespace PelnoNor.Utils
 			{
 				if (File.Exists(_path))
 				{
-					return File.ReadAllLines(_path);
+					// FileShare.ReadWrite lets the log be read while the agent still writes it.
+					var lines = new List<string>();
+					using (var reader = new StreamReader(File.Open(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+					{
+						string line;
+						while ((line = reader.ReadLine()) != null)
+						{
+							lines.Add(line);
+						}
+					}
+					return lines;
 				}
 			}
 			catch

@@ -15,7 +15,7 @@ namespace NewRelic.SupportCollator.Client.Wrapper.Microsoft.Win32
         Object GetValues(string keyName, string valueName, Object defaultObject);        
     }
 
-    public interface IRegistryKeyExtended
+    public interface IRegistryKeyExtended : IDisposable
     {
         int SubKeyCount { get; }
         /// <summary>
@@ -58,5 +58,6 @@ namespace NewRelic.SupportCollator.Client.Wrapper.Microsoft.Win32
 
         public string[] GetSubKeyNames() { return _registryKey.GetSubKeyNames(); }
         public Object GetValue(string name) { return _registryKey.GetValue(name); }
+        public void Dispose() { _registryKey.Dispose(); }
     }
 }
