@@ -316,12 +316,7 @@ namespace PelnoNor
                                     SendDictionaryToInsights("Error uploading file", urlAsDict, floats);
                                     if (webEx.Response != null)
                                     {
-                                        string errorContent;
-                                        using (var reader = new StreamReader(webEx.Response.GetResponseStream()))
-                                        {
-                                            errorContent = reader.ReadToEnd();
-                                        }
-                                        HandleError(zipFilePath, errorContent, zipFileDir);
+                                        HandleError(zipFilePath, ReadResponse(webEx.Response), zipFileDir);
                                     }
                                     else
                                     {
@@ -384,11 +379,7 @@ namespace PelnoNor
                 }
                 else
                 {
-                    string respContent;
-                    using (var reader = new StreamReader(resp.GetResponseStream()))
-                    {
-                        respContent = reader.ReadToEnd();
-                    }
+                    var respContent = ReadResponse(resp);
                     if (string.IsNullOrWhiteSpace(respContent))
                     {
                         return JsonConvert.SerializeObject(new ErrorResponse { message = webEx.Message, stackTrace = webEx.StackTrace });
@@ -398,6 +389,17 @@ namespace PelnoNor
                         return respContent;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Reads the body of a server response and closes it.
+        /// </summary>
+        private static string ReadResponse(WebResponse response)
+        {
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
             }
         }
 
