@@ -23,13 +23,12 @@ namespace PelnoNor.Utils
             try
             {
                 // The last matching line is used, so the most recent harvest is reported.
-                var foo = _lines.Select((x, i) => new { x, i })
-                                .LastOrDefault(x => x.x.Contains(HarvestStartingMarker));
-                if (foo != null)
+                var harvestLine = _lines.LastOrDefault(line => line.Contains(HarvestStartingMarker));
+                if (harvestLine != null)
                 {   
                     // Takes the first "yyyy-MM-dd HH:mm:ss" stamp in the line, e.g. "2020-01-02
                     // 03:04:05"; with no match Groups[1] is empty, giving the empty string.
-                    Match match = Regex.Match(foo.x, @"(\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2})");
+                    Match match = Regex.Match(harvestLine, @"(\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2})");
 
                     if (match.Groups.Count > 0)
                     {
@@ -47,11 +46,11 @@ namespace PelnoNor.Utils
             var appUri = string.Empty;
             try
             {
-                var foo = _lines.Select((x, i) => new { x, i }).LastOrDefault(x => x.x.Contains(UriMarker));
-                if (foo != null)
+                var uriLine = _lines.LastOrDefault(line => line.Contains(UriMarker));
+                if (uriLine != null)
                 {
                     // Captures from http or https up to the next whitespace.
-                    Match match = Regex.Match(foo.x, @"(http[s]?:[^\s]*)");
+                    Match match = Regex.Match(uriLine, @"(http[s]?:[^\s]*)");
 
                     if (match.Groups.Count > 0)
                     {
