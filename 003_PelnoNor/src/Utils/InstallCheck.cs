@@ -53,7 +53,7 @@ namespace PelnoNor.Utils
 			}
 			catch (Exception ex)
 			{
-				this._logger.LogError(string.Format("An unexpected exception was thrown while checking registry keys.", new object[0]));
+				this._logger.LogError("An unexpected exception was thrown while checking registry keys.");
 				this._logger.LogError(ex.ToString());
 			}
 		}
@@ -74,7 +74,7 @@ namespace PelnoNor.Utils
 			}
 			catch (Exception ex)
 			{
-				this._logger.LogError(string.Format("An unexpected exception was thrown while checking files.", new object[0]));
+				this._logger.LogError("An unexpected exception was thrown while checking files.");
 				this._logger.LogError(ex.ToString());
 			}
 		}
@@ -88,7 +88,7 @@ namespace PelnoNor.Utils
 			{
 				// Both flags must be set; a process with only one of the two assemblies is
 				// reported as an error.
-				if ((((NewRelicAssemblies.LoadedAssembliesState)process.LoadedAssembliesState)).HasFlag(NewRelicAssemblies.LoadedAssembliesState.Agent) && (((NewRelicAssemblies.LoadedAssembliesState)process.LoadedAssembliesState)).HasFlag(NewRelicAssemblies.LoadedAssembliesState.Profiler))
+				if (process.LoadedAssembliesState.HasFlag(NewRelicAssemblies.LoadedAssembliesState.Agent) && process.LoadedAssembliesState.HasFlag(NewRelicAssemblies.LoadedAssembliesState.Profiler))
 				{
 					this._logger.LogSuccess(string.Format("Found NewRelic.Profiler.dll and NewRelic.Agent.Core.dll in {0} (pid: {1}).", process.ProcessName, process.ProcessId));
 				}
@@ -204,17 +204,10 @@ namespace PelnoNor.Utils
 		{
 			try
 			{
-				string text = (string)this.GetRegistryValue(rootKey, path, valueName, RegistryValueKind.String);
-				if (text != expectedValue)
+				string actualValue = (string)this.GetRegistryValue(rootKey, path, valueName, RegistryValueKind.String);
+				if (actualValue != expectedValue)
 				{
-					string message = string.Format("Registry value at {0}\\{1}\\{2} expected to contain {3} but actually contains {4}.", new object[]
-					{
-						rootKey,
-						path,
-						valueName,
-						expectedValue,
-						text
-					});
+					string message = string.Format("Registry value at {0}\\{1}\\{2} expected to contain {3} but actually contains {4}.", rootKey, path, valueName, expectedValue, actualValue);
 					this._logger.LogError(message);
 				}
 			}
@@ -227,21 +220,21 @@ namespace PelnoNor.Utils
 				// this falls to the generic branch.
 				if (ex.Message == "The specified registry key does not exist.")
 				{
-					string message2 = string.Format("Registry key at {0}\\{1}\\{2} was not found.", rootKey, path, valueName);
-					this._logger.LogError(message2);
+					string message = string.Format("Registry key at {0}\\{1}\\{2} was not found.", rootKey, path, valueName);
+					this._logger.LogError(message);
 				}
 				else
 				{
-					string message3 = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
-					this._logger.LogError(message3);
+					string message = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
+					this._logger.LogError(message);
 					this._logger.LogError(ex.ToString());
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				string message4 = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
-				this._logger.LogError(message4);
-				this._logger.LogError(ex2.ToString());
+				string message = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
+				this._logger.LogError(message);
+				this._logger.LogError(ex.ToString());
 			}
 		}
 		/// <summary>
@@ -253,68 +246,38 @@ namespace PelnoNor.Utils
 		{
 			try
 			{
-				var array = (string[])this.GetRegistryValue(rootKey, path, valueName, RegistryValueKind.MultiString);
-				string[] array2 = expectedValues;
-				for (int i = 0; i < array2.Length; i++)
+				var actualValues = (string[])this.GetRegistryValue(rootKey, path, valueName, RegistryValueKind.MultiString);
+				foreach (var expectedValue in expectedValues)
 				{
-					bool flag = false;
-					var array3 = array2[i].Split(new char[]
+					bool found = false;
+					var expected = expectedValue.Split('=');
+					foreach (var actualValue in actualValues)
 					{
-						'='
-					});
-					string[] array4 = array;
-					for (int j = 0; j < array4.Length; j++)
-					{
-						string text = array4[j];
-						if (text.IndexOf('=') != -1)
+						if (actualValue.IndexOf('=') != -1)
 						{
-							var array5 = text.Split(new char[]
-							{
-								'='
-							});
+							var actual = actualValue.Split('=');
 							// Only the text between the first and second '=' is compared, e.g.
 							// "A=b=c" compares as value "b".
-							if (array5[0] == array3[0])
+							if (actual[0] == expected[0])
 							{
-								if (array5[1] == array3[1])
+								if (actual[1] == expected[1])
 								{
-									flag = true;
+									found = true;
 									break;
 								}
-								this._logger.LogError(string.Format("Environment variable set through the registry at {0}\\{1}\\{2} expected to have {3} set to {4} but found it set to {5}", new object[]
-								{
-									rootKey,
-									path,
-									valueName,
-									array3[0],
-									array3[1],
-									array5[1]
-								}));
+								this._logger.LogError(string.Format("Environment variable set through the registry at {0}\\{1}\\{2} expected to have {3} set to {4} but found it set to {5}", rootKey, path, valueName, expected[0], expected[1], actual[1]));
 								// Returning here also skips the success message below.
 								return;
 							}
 						}
 					}
-					if (!flag)
+					if (!found)
 					{
-						this._logger.LogError(string.Format("Environment variable set through the registry at {0}\\{1}\\{2} expected to have {3} set to {4} but did not find it set at all.", new object[]
-						{
-							rootKey,
-							path,
-							valueName,
-							array3[0],
-							array3[1]
-						}));
+						this._logger.LogError(string.Format("Environment variable set through the registry at {0}\\{1}\\{2} expected to have {3} set to {4} but did not find it set at all.", rootKey, path, valueName, expected[0], expected[1]));
 						return;
 					}
 				}
-				this._logger.LogSuccess(string.Format("Registry key found at {0}\\{1} with {2} containing the expected values of {3}", new object[]
-				{
-					rootKey,
-					path,
-					valueName,
-					string.Join(";", expectedValues)
-				}));
+				this._logger.LogSuccess(string.Format("Registry key found at {0}\\{1} with {2} containing the expected values of {3}", rootKey, path, valueName, string.Join(";", expectedValues)));
 			}
 			catch (LoggedException)
 			{
@@ -328,16 +291,16 @@ namespace PelnoNor.Utils
 				}
 				else
 				{
-					string message2 = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
-					this._logger.LogError(message2);
+					string message = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
+					this._logger.LogError(message);
 					this._logger.LogError(ex.ToString());
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				string message3 = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
-				this._logger.LogError(message3);
-				this._logger.LogError(ex2.ToString());
+				string message = string.Format("Exception thrown while attempting to validate the contents of the registry key at {0}\\{1}\\{2}:", rootKey, path, valueName);
+				this._logger.LogError(message);
+				this._logger.LogError(ex.ToString());
 			}
 		}
 		private void CheckFolderDoesNotExist(string path)
@@ -384,18 +347,17 @@ namespace PelnoNor.Utils
         }
 
         /// <summary>
-        /// Tests only whether a value named subKeyName exists, case-insensitively; its content is
+        /// Tests only whether a value named valueName exists, case-insensitively; its content is
         /// not examined.
         /// </summary>
-        private static Boolean ExistsInSubKey(RegistryKey root, string keyName, string subKeyName)
+        private static Boolean ExistsInSubKey(RegistryKey root, string keyName, string valueName)
         {
             bool res = false;
             using (RegistryKey key = root.OpenSubKey(keyName))
             {
                 if (key != null)
                 {
-                    var kvPairs = key.GetValueNames().Select(kn => new { kn, value = key.GetValue(kn) });
-                    res = kvPairs.Select(a => a.kn).Any((kn) => subKeyName.Equals(kn, StringComparison.OrdinalIgnoreCase));
+                    res = key.GetValueNames().Any(name => valueName.Equals(name, StringComparison.OrdinalIgnoreCase));
                 }
             }
             return res;

@@ -54,7 +54,7 @@ namespace PelnoNor.Utils
 			}
 			catch (Exception ex)
 			{
-				_logger.LogError(string.Format("An unexpected exception was thrown while fixing registry values.", new object[0]));
+				_logger.LogError("An unexpected exception was thrown while fixing registry values.");
 				_logger.LogError(ex.ToString());
 			}
 		}
@@ -75,7 +75,7 @@ namespace PelnoNor.Utils
 			}
 			catch (Exception ex)
 			{
-				_logger.LogError(string.Format("An unexpected exception was thrown while deleting old files.", new object[0]));
+				_logger.LogError("An unexpected exception was thrown while deleting old files.");
 				_logger.LogError(ex.ToString());
 			}
 		}
@@ -95,24 +95,12 @@ namespace PelnoNor.Utils
 					// The value is always overwritten as a REG_SZ, replacing a value of any other
 					// kind.
 					registryKey.SetValue(valueName, correctValue, RegistryValueKind.String);
-					_logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}.", new object[]
-					{
-						rootKey,
-						path,
-						valueName,
-						correctValue
-					}));
+					_logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}.", rootKey, path, valueName, correctValue));
 				}
 			}
 			catch (Exception ex)
 			{
-				_logger.LogError(string.Format("Exception thrown while attempting to set registry key {0}\\{1}\\{2} to {3}", new object[]
-				{
-					rootKey,
-					path,
-					valueName,
-					correctValue
-				}));
+				_logger.LogError(string.Format("Exception thrown while attempting to set registry key {0}\\{1}\\{2} to {3}", rootKey, path, valueName, correctValue));
 				_logger.LogError(ex.ToString());
 			}
 		}
@@ -145,62 +133,35 @@ namespace PelnoNor.Utils
 						else
 						{
 							List<string> list = new List<string>();
-							string[] array = (string[])value;
-							for (int i = 0; i < array.Length; i++)
+							foreach (string existingValue in (string[])value)
 							{
-								string text = array[i];
-								bool flag = false;
-								string[] array2 = correctValues;
-								for (int j = 0; j < array2.Length; j++)
+								bool replaced = false;
+								foreach (string correctValue in correctValues)
 								{
-									string text2 = array2[j];
 									// An entry with no '=' splits to its whole text as the name, so it
 									// is kept unless it equals an expected name.
-									var array3 = text.Split(new char[]
+									var existing = existingValue.Split('=');
+									var correct = correctValue.Split('=');
+									if (existing[0] == correct[0])
 									{
-										'='
-									});
-									var array4 = text2.Split(new char[]
-									{
-										'='
-									});
-									if (array3[0] == array4[0])
-									{
-										flag = true;
+										replaced = true;
 									}
 								}
-								if (!flag)
+								if (!replaced)
 								{
-									list.Add(text);
+									list.Add(existingValue);
 								}
 							}
-							string[] array5 = correctValues;
-							for (int k = 0; k < array5.Length; k++)
-							{
-								string item = array5[k];
-								list.Add(item);
-							}
+							list.AddRange(correctValues);
 							registryKey.SetValue(valueName, list.ToArray(), RegistryValueKind.MultiString);
 						}
-	                    _logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}", new object[]
-						{
-							rootKey,
-							path,
-							valueName,
-							string.Join(";", correctValues)
-						}));
+	                    _logger.LogSuccess(string.Format("Successfully set registry key {0}\\{1}\\{2} to {3}", rootKey, path, valueName, string.Join(";", correctValues)));
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				_logger.LogError(string.Format("Exception thrown while attempting to set registry key {0}\\{1}\\{2} to {3}", new object[]
-				{
-					rootKey,
-					path,
-					valueName,
-					string.Join(";", correctValues)
-				}));
+				_logger.LogError(string.Format("Exception thrown while attempting to set registry key {0}\\{1}\\{2} to {3}", rootKey, path, valueName, string.Join(";", correctValues)));
 				_logger.LogError(ex.ToString());
 			}
 		}
