@@ -142,8 +142,8 @@ namespace PelnoNor.Models
         private static IEnumerable<WorkerProcess> GetWorkerProcesses(string owningPoolName)
         {
             var workerProcesses = new List<WorkerProcess>();
-            var managementScope = new SelectQuery("SELECT * FROM Win32_Process where Name = 'w3wp.exe'");
-            using (var objSearcher = new ManagementObjectSearcher(managementScope))
+            var selectQuery = new SelectQuery("SELECT * FROM Win32_Process where Name = 'w3wp.exe'");
+            using (var objSearcher = new ManagementObjectSearcher(selectQuery))
             {
                 foreach (var obj in objSearcher.Get())
                 {
@@ -155,15 +155,15 @@ namespace PelnoNor.Models
                         continue;
                     }
 
-                    var matches = Regex.Match(commandLine, "-ap \".*?\"");
+                    var match = Regex.Match(commandLine, "-ap \".*?\"");
                     // A Match always has at least group 0, even when it fails. A failed match
                     // yields an empty value, and the empty check below rejects it.
-                    if (matches.Groups.Count <= 0)
+                    if (match.Groups.Count <= 0)
                     {
                         continue;
                     }
 
-                    var applicationPoolName = matches.Groups[0].Value;
+                    var applicationPoolName = match.Groups[0].Value;
                     // Strips the quotes and the "-ap " prefix, so "-ap \"MyPool\"" becomes
                     // "MyPool". The comparison with the pool name is case-sensitive.
                     applicationPoolName = applicationPoolName.Replace("\"", "").Replace("-ap ", "");

@@ -85,8 +85,7 @@ namespace PelnoNor.Models
             }
             catch (Exception)
             {
-                var unknown = ObjectState.Unknown;
-                return unknown.ToString();
+                return ObjectState.Unknown.ToString();
             }
         }
 

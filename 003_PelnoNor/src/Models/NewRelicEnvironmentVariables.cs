@@ -68,15 +68,15 @@ namespace PelnoNor.Models
 
             var currentVariableState = LoadedVariablesState.None;
             // The value must be exactly "1". A value such as "true" or " 1" leaves the flag unset.
-            if (variables.TryGetValue(CorEnableProfilingKey, out var rootPath))
+            if (variables.TryGetValue(CorEnableProfilingKey, out var enableProfilingValue))
             {
-                currentVariableState |= (rootPath.Equals("1", StringComparison.OrdinalIgnoreCase) ? LoadedVariablesState.CorEnableProfiling : LoadedVariablesState.None);
+                currentVariableState |= (enableProfilingValue.Equals("1", StringComparison.OrdinalIgnoreCase) ? LoadedVariablesState.CorEnableProfiling : LoadedVariablesState.None);
             }
-            if (variables.TryGetValue(CorProfilerKey, out var homePath))
+            if (variables.TryGetValue(CorProfilerKey, out var profilerValue))
             {
                 // The profiler id must equal CorProfilerId, braces included, ignoring case.
                 // Missing keys simply leave their flag unset.
-                currentVariableState |= (homePath.Equals(CorProfilerId, StringComparison.OrdinalIgnoreCase) ? LoadedVariablesState.CorProfiler : LoadedVariablesState.None);
+                currentVariableState |= (profilerValue.Equals(CorProfilerId, StringComparison.OrdinalIgnoreCase) ? LoadedVariablesState.CorProfiler : LoadedVariablesState.None);
             }
             return currentVariableState;
         }
