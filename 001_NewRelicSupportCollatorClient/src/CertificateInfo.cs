@@ -33,11 +33,11 @@ namespace NewRelic.SupportCollator.Client
         {
             var certificatesThatContainTheSubject = new Dictionary<ICertificate, Tuple<string, string>>();
 
-            foreach (var cert in _certificateStoreList)
+            foreach (var store in _certificateStoreList)
             {
-                cert.Open(OpenFlags.ReadOnly);
+                store.Open(OpenFlags.ReadOnly);
 
-                foreach (var certificate in cert.Certificates)
+                foreach (var certificate in store.Certificates)
                 {
                     // Contains is case-sensitive and ordinal, so a subject that differs only in
                     // case is not matched.
@@ -46,13 +46,13 @@ namespace NewRelic.SupportCollator.Client
                         // The first store that yields a certificate wins; a later store holding an
                         // equal certificate is not recorded, so the reported location is whichever
                         // store came first in the list.
-                        certificatesThatContainTheSubject.Add(certificate, new Tuple<string, string>(cert.Location, cert.Name));
+                        certificatesThatContainTheSubject.Add(certificate, new Tuple<string, string>(store.Location, store.Name));
                     }
                 }
 
                 // Close is skipped if Open or the enumeration throws, and the exception reaches
                 // the caller; CollectUserInfo.GetCertificateInfo catches it.
-                cert.Close();
+                store.Close();
             }
 
             return certificatesThatContainTheSubject;

@@ -140,15 +140,12 @@ namespace NewRelic.SupportCollator.Client
 
                 var output = new StringBuilder();
 
-                int pid;
                 foreach (var process in processes)
                 {
                     try
                     {
-                        pid = process.Id;
-
                         output.Append(new ProcessMetrics(process));
-                        output.Append(new ProcessLogs(pid, _environmentWrap, _directoryWrap, _fileWrap, _pathWrap, _streamReaderWrap));
+                        output.Append(new ProcessLogs(process.Id, _environmentWrap, _directoryWrap, _fileWrap, _pathWrap, _streamReaderWrap));
                     }
                     catch (Exception ex)
                     {

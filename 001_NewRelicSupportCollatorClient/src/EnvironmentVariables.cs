@@ -31,16 +31,16 @@ namespace NewRelic.SupportCollator.Client
             
             try
             {
-                var w3svcEnvironVariables = _registryWrapExtended.GetValues(keyName, VALUE_NAME, null);
+                var values = _registryWrapExtended.GetValues(keyName, VALUE_NAME, null);
                 
                 //Key does not exist.
-                if (w3svcEnvironVariables == null)
+                if (values == null)
                 {
                     return null;
                 }
 
                 //Go through list of all values found.
-                foreach (var value in (string[]) w3svcEnvironVariables)
+                foreach (var value in (string[]) values)
                 {
                     variables.Add(value);
                 }
@@ -61,11 +61,11 @@ namespace NewRelic.SupportCollator.Client
             collectionOutput.AppendLine();
 
             var w3svcVars = GetEnvironmentVariables(W3SVC_KEY);
-            var wasKey    = GetEnvironmentVariables(WAS_KEY);
+            var wasVars   = GetEnvironmentVariables(WAS_KEY);
             
             // Null from both means neither service declares the value. This is different from an
             // empty list, which prints headers with no entries.
-            if(w3svcVars == null && wasKey == null)
+            if(w3svcVars == null && wasVars == null)
             {
                 collectionOutput.AppendLine("!!! No Environment Variables declared for New Relic !!!");
                 return collectionOutput.ToString();
@@ -91,17 +91,17 @@ namespace NewRelic.SupportCollator.Client
                 }
             }
             collectionOutput.AppendLine();
-            if(wasKey != null)
+            if(wasVars != null)
             {
-                if (wasKey.Count == 1 && wasKey[0].Contains("Exception"))
+                if (wasVars.Count == 1 && wasVars[0].Contains("Exception"))
                 {
                     collectionOutput.AppendLine("Trouble getting WAS Environment Variables:");
-                    collectionOutput.AppendLine(wasKey[0]);
+                    collectionOutput.AppendLine(wasVars[0]);
                 }else
                 {
                     collectionOutput.AppendLine(@"---Variables for HKLM:\SYSTEM\CurrentControlSet\services\WAS---");
                     collectionOutput.AppendLine();
-                    foreach (var value in wasKey)
+                    foreach (var value in wasVars)
                     {
                         collectionOutput.AppendLine(value);
                     }

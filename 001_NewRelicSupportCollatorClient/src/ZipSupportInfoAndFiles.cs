@@ -215,16 +215,16 @@ namespace NewRelic.SupportCollator.Client
 					{
 						// Opened with FileShare.ReadWrite as above, since the newest log is the one the
 						// agent is still writing.
-						using (var stream = _streamReaderStaticWrap.CreateStreamReader(_fileWrap.Open(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+						using (var streamReader = _streamReaderStaticWrap.CreateStreamReader(_fileWrap.Open(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
 						{
 							// Keeps only the last 1 MB of an oversized log. The seek is counted in
 							// bytes, not characters.
-							stream.BaseStream.Seek(-MAX_BYTES_PER_LOG_FILE, System.IO.SeekOrigin.End);
+							streamReader.BaseStream.Seek(-MAX_BYTES_PER_LOG_FILE, System.IO.SeekOrigin.End);
 							// Drops the first, probably partial, line that the seek landed in the
 							// middle of.
-							stream.ReadLine();
+							streamReader.ReadLine();
 
-							entries.Add(file.Name, stream.ReadToEnd());
+							entries.Add(file.Name, streamReader.ReadToEnd());
 							// Counted as the full 1 MB even though the skipped partial line makes
 							// the kept text slightly smaller.
 							total_bytes += MAX_BYTES_PER_LOG_FILE;
