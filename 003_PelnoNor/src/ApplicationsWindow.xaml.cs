@@ -644,8 +644,7 @@ namespace PelnoNor
             }
             var length = parts.Length;
             var partialDomain = parts[length - 2] + "." + parts[length - 1];
-            var ok = string.Compare(partialDomain, "apm-vendor.example", true, System.Globalization.CultureInfo.InvariantCulture) == 0;
-            return ok;
+            return string.Compare(partialDomain, "apm-vendor.example", true, System.Globalization.CultureInfo.InvariantCulture) == 0;
         }
     }
 }

@@ -80,8 +80,7 @@ namespace PelnoNor.Models
             // site is then reported as "Unknown".
             try
             {
-                var state = site.State;
-                return state.ToString();
+                return site.State.ToString();
             }
             catch (Exception)
             {
