@@ -86,10 +86,7 @@ namespace PelnoNor.Utils
 			}
 			// Trailing slashes are dropped before slashes become underscores, so the name does not
 			// end in '_'.
-			appDomainId = appDomainId.TrimEnd(new char[]
-			{
-				'/'
-			});
+			appDomainId = appDomainId.TrimEnd('/');
 			return string.Format(LogFileFormat, appDataPath, appDomainId.Replace("/", "_"));
 		}
         private static string FormatLogDirectoryPath(string appDataPath)
