@@ -169,7 +169,7 @@ namespace PelnoNor.Models
                 // This is an inner join on pool name, so applications whose pool has no match
                 // yield nothing. A pool that has several applications yields one entry for each
                 // application.
-                foreach (var a in pools
+                foreach (var application in pools
                     .Join(                    // Join the pools to the applications
                         site.Applications,
                         pool => pool.Name,
@@ -183,7 +183,7 @@ namespace PelnoNor.Models
                             a.app.ApplicationPoolName
                         }))
                 {
-                    var workerProcess = W3WorkerProcessFactory(a.Path, a.ApplicationPoolName, site.Id, site.State, a.WorkerProcesses);
+                    var workerProcess = W3WorkerProcessFactory(application.Path, application.ApplicationPoolName, site.Id, site.State, application.WorkerProcesses);
 
                     processes.Add(workerProcess);
                 }
