@@ -136,11 +136,11 @@ namespace PelnoNor.Utils
 							foreach (string existingValue in (string[])value)
 							{
 								bool replaced = false;
+								// An entry with no '=' splits to its whole text as the name, so it
+								// is kept unless it equals an expected name.
+								var existing = existingValue.Split('=');
 								foreach (string correctValue in correctValues)
 								{
-									// An entry with no '=' splits to its whole text as the name, so it
-									// is kept unless it equals an expected name.
-									var existing = existingValue.Split('=');
 									var correct = correctValue.Split('=');
 									if (existing[0] == correct[0])
 									{
